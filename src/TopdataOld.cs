@@ -8,8 +8,9 @@ using Sdk_Inner_Rep;
 
 namespace lantavex {
 	/// <summary>
-	/// Adapter for the older REP family built on InnerRepSdk. Users and biometrics are not
-	/// implemented: the send methods return 1, GetUsers returns an empty list and GetBio returns 0.
+	/// Adapter for the older REP family built on InnerRepSdk. SendUsers passes each user through
+	/// sendUsersIter and returns how many were included. Biometrics and the user list are not
+	/// implemented: SendBio returns 1, GetUsers returns an empty list and GetBio returns 0.
 	/// </summary>
 	public class TopdataOld : NativeDevice {
 
@@ -25,16 +26,17 @@ namespace lantavex {
         }
 
         /// <summary>
-        /// When the port text does not parse, the error is logged. TryParse also sets __port__ to 0
-        /// on failure, so 0 is the port actually used, not the 54999 shown in the log message.
+        /// When the port text does not parse, the error is logged and the default 54999 is used.
         /// </summary>
         public InnerRepSdk open () {
             InnerRepSdk innerRep;
             int __port__ = 54999;
 
 			innerRep = new InnerRepSdk();
-            if (!int.TryParse(port, out __port__))
+            if (!int.TryParse(port, out __port__)) {
+                __port__ = 54999;
                 this.verboseERROR("Falha ao tentar definir porta: " + port + " (default: " + __port__ + ")");
+            }
 			innerRep.DefineModeloRede(1);
             innerRep.DefineParametrosComunicacao(ip, auth);
             innerRep.DefinePortaComunicacao(__port__);
@@ -122,7 +124,6 @@ namespace lantavex {
 
                 if (status == 3) {
                     exit = true;
-                    break;
                 }
                 else {
                     continue;
@@ -196,9 +197,7 @@ namespace lantavex {
                 return 0;
             }
 
-            // Object.Equals between a JToken and a string is always false, so this branch never
-            // sets verificar_biometria.
-            if (juser.ContainsKey("verificar_biometria") && Object.Equals(juser.GetValue("verificar_biometria"), "1"))
+            if (juser.ContainsKey("verificar_biometria") && juser.GetValue("verificar_biometria").ToString() == "1")
                 verificar_biometria = true;
 
             if (juser.ContainsKey("senha"))
@@ -226,7 +225,13 @@ namespace lantavex {
         }
 
         override public int SendUsers(JArray users, JArray results){
-            return 1;
+            object[] pars = new object[] { this, results, this.open() };
+            int count = 0;
+
+            foreach (JObject juser in users)
+                sendUsersIter(juser, pars, ref count);
+
+            return count;
         }
 
         override public JArray GetUsers() {

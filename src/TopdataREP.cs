@@ -228,16 +228,14 @@ namespace lantavex {
                 "tipo_operacao", "1",
                 "senha", "1234"
             };
-            bool exit = false;
             // Note that the user JObjects are modified in place: any missing optional keys are
             // added with their defaults.
             foreach (JObject user in users) {
+                bool exit = false;
                 // copia todos os dados de teste para dado real, caso nao exista no objeto.
                 // em caso de nao existir o valor default (segundo elemento do key, value)
                 for (int i = 0; (i + 1) < keyvals.Length; i += 2) {
                     if (!user.ContainsKey(keyvals[i])) {
-                        // Once exit is set to true it is never reset, so after the first user with
-                        // a missing required field every later user is skipped as well.
                         if (null == keyvals[i + 1]) {
                             msg = MakeResultMsg(user, "Falha ao incluir", 130);
                             AddResult(user, results, msg, 130);
