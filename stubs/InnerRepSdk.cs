@@ -2,7 +2,6 @@
 // registry serves. It holds only the members TopdataOld calls and works on the terminal file of
 // Terminal.cs. Requests return 1 when no terminal answers at the ip, else 0.
 using System;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using Stubs;
 
