@@ -68,6 +68,7 @@ namespace lantavex {
                 ret = innerRep.SolicitaRegistroDoNsr(de);
                 if (ret != 0) {
                     verboseWARN(ret + " Erro ao tentar recuperar nsr.");
+                    innerRep.FinalizaLeitura();
 
                     return -1;
                 }

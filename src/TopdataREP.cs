@@ -192,6 +192,19 @@ namespace lantavex {
             offs.Add(jobject);
         }
 
+        /// <summary>
+        /// After a failed list send, turns the success results from index first on, which stood
+        /// for the users of that list, into failures with code.
+        /// </summary>
+        private void failResults(JArray results, int first, int code) {
+            for (int i = first; i < results.Count; ++i) {
+                if ((int)results[i]["resultado"] == 0) {
+                    results[i]["resultado"] = code;
+                    results[i]["msg"] = Result.GetMsg(code);
+                }
+            }
+        }
+
         private bool ContainsKeys(JObject obj, String[] keys) {
             foreach (String s in keys) {
                 if (!obj.ContainsKey(s))
@@ -217,6 +230,7 @@ namespace lantavex {
             innerRep.InicializarListaEmpregados();
 
             String msg;
+            int first = results.Count;
 
             // Pairs of key and default value. A null default marks the key as required; a missing
             // required key records result 130 for that user.
@@ -232,6 +246,9 @@ namespace lantavex {
             // added with their defaults.
             foreach (JObject user in users) {
                 bool exit = false;
+                // A deletion needs none of the required keys; DeleteUsers handles it.
+                if (user.ContainsKey("tipo_operacao") && user.GetValue("tipo_operacao").ToString() == "3")
+                    continue;
                 // copia todos os dados de teste para dado real, caso nao exista no objeto.
                 // em caso de nao existir o valor default (segundo elemento do key, value)
                 for (int i = 0; (i + 1) < keyvals.Length; i += 2) {
@@ -313,6 +330,7 @@ namespace lantavex {
                 verboseINFO(msg);
             } else {
                 this.verboseERROR("Erro ao tentar incluir empregados... (" + ret + ")");
+                failResults(results, first, 603);
             }
 
             // The return value is replaced by the device's result count instead of r.
@@ -342,6 +360,7 @@ namespace lantavex {
 
             // Inicializar Lista de PIS Empregados para Exclusão
             innerRep.InicializarListaPisEmpregadosExclusao();
+            int first = results.Count;
 
             // Percorrer Todos Empregados da Lista
             foreach (JObject user in users) {
@@ -382,8 +401,10 @@ namespace lantavex {
             if (ret == 0) {
                 ret = handleEnviarLista(innerRep, "exclusao", results);
                 verboseINFO(ret + "/" + r + " empregados excluidos.");
-            } else
+            } else {
                 verboseERROR("Erro ao tentar excluir empregados... (" + ret + ")");
+                failResults(results, first, 700);
+            }
 
             return r;
         }
@@ -420,6 +441,7 @@ namespace lantavex {
                     status = innerRep.SolicitarRegistroNsr( de );
                     if (status != 0) {
                         verboseERROR("Falha ao solicitar NSR: " + de);
+                        innerRep.FinalizarLeitura();
 
                         return -3;
                     }
@@ -493,7 +515,6 @@ namespace lantavex {
                 }
             }
 
-            // Reached on every loop exit except the early -3 return.
             innerRep.FinalizarLeitura();
 
             if (count > 0)

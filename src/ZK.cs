@@ -64,7 +64,8 @@ namespace lantavex {
 
         /// <summary>
         /// Connects to the current address and writes the new IP, but leaves this.ip unchanged;
-        /// whoever calls this must update the config.
+        /// whoever calls this must update the config. -1 when the device can't be reached or
+        /// refuses the new IP.
         /// </summary>
         public override int SetIP(string newip) {
             bool Result = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
@@ -76,13 +77,14 @@ namespace lantavex {
 
             this.czk.EnableDevice(MachineNumber, false);
 
-            this.czk.SetDeviceIP(MachineNumber, newip);
+            if (false == this.czk.SetDeviceIP(MachineNumber, newip))
+                Result = false;
             this.czk.RefreshData(MachineNumber);
 
             this.czk.EnableDevice(MachineNumber, true);
             this.czk.Disconnect();
 
-            return 0;
+            return Result ? 0 : -1;
 
         }
 
@@ -146,9 +148,10 @@ namespace lantavex {
             int year = 0, month = 0, day = 0;
             int hour = 0, min = 0, sec = 0;
 
-            // If the read fails, the method returns without calling Disconnect.
-            if (false == this.czk.GetDeviceTime(MachineNumber, ref year, ref month, ref day, ref hour, ref min, ref sec))
+            if (false == this.czk.GetDeviceTime(MachineNumber, ref year, ref month, ref day, ref hour, ref min, ref sec)) {
+                czk.Disconnect();
                 return DateTime.MinValue;
+            }
 
             czk.Disconnect();
 

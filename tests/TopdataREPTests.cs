@@ -52,7 +52,7 @@ public class TopdataREPTests {
             { 'nome': 'Ana Maria Souza', 'pis': '12345678901', 'cracha': '1001' },
             { 'nome': 'Carla', 'cracha': '3' },
             { 'nome': 'Davi', 'pis': '123', 'cracha': '4' },
-            { 'nome': 'Ana Maria Souza', 'pis': '12345678901', 'cracha': '1001', 'tipo_operacao': '3' }]");
+            { 'nome': 'Ana Maria Souza', 'pis': '12345678901', 'tipo_operacao': '3' }]");
 
         JToken sent = Run.Program("TopdataREP", config, "sendusers", users);
 
@@ -62,6 +62,10 @@ public class TopdataREPTests {
         JArray stored = (JArray)Run.Stored("127.0.1.5")["empregados"];
         Assert.Equal(new[] { "98765432100", "00000000123" }, stored.Select(e => (string)e["pis"]));
         Assert.Equal("2002", (string)stored[0]["prox"]);
+
+        string nowhere = Run.Write("config-rep-nowhere.json", "{ 'ip': '127.0.1.99', 'porta': '4370' }");
+        sent = Run.Program("TopdataREP", nowhere, "sendusers", users);
+        Assert.Equal(new[] { 603, 603, 130, 603, 700 }, sent["resultados"].Select(r => (int)r["resultado"]));
     }
 
     [Fact]

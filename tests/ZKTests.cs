@@ -36,6 +36,8 @@ public class ZKTests {
     public void SetIPMovesTheTerminalAndTheConfig() {
         string config = Run.Terminal("127.0.3.3");
 
+        Assert.Equal(-1, (int)Run.Program("ZKDevice", config, "setip", "127.0.3"));
+        Assert.Equal("127.0.3.3", (string)JObject.Parse(File.ReadAllText(config))["ip"]);
         Assert.Equal(0, (int)Run.Program("ZKDevice", config, "setip", "127.0.3.4"));
 
         Assert.Equal("127.0.3.4", (string)JObject.Parse(File.ReadAllText(config))["ip"]);
