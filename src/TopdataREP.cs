@@ -246,7 +246,8 @@ namespace lantavex {
             // added with their defaults.
             foreach (JObject user in users) {
                 bool exit = false;
-                // A deletion needs none of the required keys; DeleteUsers handles it.
+                // tipo_operacao "3" marks a deletion, which is left for DeleteUsers to handle; it
+                // needs none of the required keys.
                 if (user.ContainsKey("tipo_operacao") && user.GetValue("tipo_operacao").ToString() == "3")
                     continue;
                 // copia todos os dados de teste para dado real, caso nao exista no objeto.
@@ -272,7 +273,6 @@ namespace lantavex {
                 String pis = user.GetValue("pis").ToString();
                 String cracha = user.GetValue("cracha").ToString();
                 String verificar = user.GetValue("verificar_biometria").ToString();
-                String tipo_op = user.GetValue("tipo_operacao").ToString();
 
                 bool verificarBiometria = true;
 
@@ -288,11 +288,6 @@ namespace lantavex {
 
                 if (verificar == "0")
                     verificarBiometria = false;
-
-                // tipo_operacao "3" marks a deletion, which is left for DeleteUsers to handle.
-                if (tipo_op == "3") {
-                    continue;
-                }
 
                 // The display name is limited to 15 characters; the full name is still sent as
                 // nome.

@@ -41,7 +41,7 @@ namespace Sdk_Inner_Rep {
             this.ip = ip;
             if (!Regex.IsMatch(cpf, @"^\d{11}$"))
                 return 6;
-            if (!Regex.IsMatch(ip, @"^(\d{1,3})(\.\d{1,3}){3}$") || ip.Split('.').Any(b => int.Parse(b) > 255))
+            if (!Terminal.IsAddress(ip))
                 return 1;
             return string.IsNullOrEmpty(chave) ? 2 : 0;
         }

@@ -5,6 +5,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace Stubs {
@@ -91,6 +92,13 @@ namespace Stubs {
 
         public JObject Employee(string pis) {
             return Employees.Children<JObject>().FirstOrDefault(e => (string)e["pis"] == pis);
+        }
+
+        /// <summary>
+        /// True for an IPv4 address in four dotted numbers, each up to 255.
+        /// </summary>
+        public static bool IsAddress(string ip) {
+            return Regex.IsMatch(ip, @"^(\d{1,3})(\.\d{1,3}){3}$") && ip.Split('.').All(b => int.Parse(b) <= 255);
         }
 
         /// <summary>

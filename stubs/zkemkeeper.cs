@@ -2,7 +2,6 @@
 // registry serves. It holds only the members ZK calls, in the forms ZK.cs calls them, and works on
 // the terminal file of Terminal.cs.
 using System;
-using System.Text.RegularExpressions;
 using Stubs;
 
 namespace zkemkeeper {
@@ -31,11 +30,11 @@ namespace zkemkeeper {
         }
 
         /// <summary>
-        /// Moves the terminal to newip: its file is renamed. A newip that is not four dotted numbers
-        /// is refused.
+        /// Moves the terminal to newip: its file is renamed. A newip that is not an IPv4 address is
+        /// refused.
         /// </summary>
         public bool SetDeviceIP(int machine, string newip) {
-            if (!Regex.IsMatch(newip, @"^\d{1,3}(\.\d{1,3}){3}$"))
+            if (!Terminal.IsAddress(newip))
                 return false;
             terminal.MoveTo(newip);
             return true;
