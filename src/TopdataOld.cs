@@ -30,16 +30,16 @@ namespace lantavex {
         /// </summary>
         public InnerRepSdk open () {
             InnerRepSdk innerRep;
-            int __port__ = 54999;
+            int portNumber = 54999;
 
 			innerRep = new InnerRepSdk();
-            if (!int.TryParse(port, out __port__)) {
-                __port__ = 54999;
-                this.verboseERROR("Falha ao tentar definir porta: " + port + " (default: " + __port__ + ")");
+            if (!int.TryParse(port, out portNumber)) {
+                portNumber = 54999;
+                this.verboseERROR("Falha ao tentar definir porta: " + port + " (default: " + portNumber + ")");
             }
 			innerRep.DefineModeloRede(1);
             innerRep.DefineParametrosComunicacao(ip, auth);
-            innerRep.DefinePortaComunicacao(__port__);
+            innerRep.DefinePortaComunicacao(portNumber);
 
             return innerRep;
         }
@@ -52,13 +52,13 @@ namespace lantavex {
         override public int GetEvents (JArray offs) {
             InnerRepSdk innerRep = this.open();
             int ret;
-            int __timeout = 200;
+            int timeout = 200;
             string data;
             int status = 0;
             bool exit = false;
             int de = this.currentNSR;
             int j, count;
-            int de2 = de;
+            int firstNSR = de;
 
             count = 0;
             for (ret=0; !exit; ++de){
@@ -76,7 +76,7 @@ namespace lantavex {
                 status = innerRep.RecebeStatusLeitura();
                 // Polls every 40 ms, up to 200 times (about 8 seconds), while the status is below
                 // 2.
-                for (j=0; status < 2 && j < __timeout; ++j) {
+                for (j=0; status < 2 && j < timeout; ++j) {
                     System.Threading.Thread.Sleep(40);
                     status = innerRep.RecebeStatusLeitura();
                 }
@@ -92,7 +92,7 @@ namespace lantavex {
                         case 4:
                             // A read error on the first NSR of this call is only logged. On a
                             // later NSR it means the end of the records has been reached.
-                            if (de == de2) {
+                            if (de == firstNSR) {
                                 verboseWARN("ERRO");
                             } else {
                                 exit = true;
@@ -189,8 +189,8 @@ namespace lantavex {
             string senha = "1234";
             bool verificar_biometria = false;
 
-            foreach (String __x in new String[] { "nome", "pis", "cracha" }) {
-                if (juser.ContainsKey(__x))
+            foreach (String key in new String[] { "nome", "pis", "cracha" }) {
+                if (juser.ContainsKey(key))
                     continue;
 
                 sender.AddResult(juser, results, 130);

@@ -68,9 +68,9 @@ namespace lantavex {
         /// refuses the new IP.
         /// </summary>
         public override int SetIP(string newip) {
-            bool Result = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
+            bool ok = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
 
-            if (false == Result) {
+            if (false == ok) {
                 verboseERROR("Falha ao tentar conectar " + this.ip + ":" + this.port);
                 return -1;
             }
@@ -78,13 +78,13 @@ namespace lantavex {
             this.czk.EnableDevice(MachineNumber, false);
 
             if (false == this.czk.SetDeviceIP(MachineNumber, newip))
-                Result = false;
+                ok = false;
             this.czk.RefreshData(MachineNumber);
 
             this.czk.EnableDevice(MachineNumber, true);
             this.czk.Disconnect();
 
-            return Result ? 0 : -1;
+            return ok ? 0 : -1;
 
         }
 
@@ -95,8 +95,8 @@ namespace lantavex {
             info.Add("sdk", SDKVersion);
 
 
-            bool Result = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
-            if (false == Result) {
+            bool ok = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
+            if (false == ok) {
                 verboseERROR("Falha ao tentar conectar " + this.ip + ":" + this.port);
                 return;
             }
@@ -138,9 +138,9 @@ namespace lantavex {
         }
 
         public override DateTime GetTime() {
-            bool Result = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
+            bool ok = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
 
-            if (false == Result) {
+            if (false == ok) {
                 verboseERROR("Falha ao tentar conectar " + this.ip + ":" + this.port);
                 return DateTime.MinValue;
             }
@@ -161,9 +161,9 @@ namespace lantavex {
         }
 
         public override bool SetTime(int diff) { // Set Date & Time with offset
-            bool Result = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
+            bool ok = this.czk.Connect_Net(this.ip, Int32.Parse(this.port));
 
-            if (false == Result) {
+            if (false == ok) {
                 verboseERROR("Falha ao tentar conectar " + this.ip + ":" + this.port);
                 return false;
             }
@@ -181,11 +181,11 @@ namespace lantavex {
 		    int second = System.Convert.ToInt32(dt.Second.ToString());
 
             if (false == this.czk.SetDeviceTime2(MachineNumber, year, month, day, hour, minute, second))
-                Result = false;
+                ok = false;
 
             this.czk.Disconnect();
 
-            return Result;
+            return ok;
         }
 
         static protected int MachineNumber = 1;
