@@ -61,7 +61,7 @@ namespace lantavex {
             int firstNSR = de;
 
             count = 0;
-            for (ret=0; !exit; ++de){
+            for (; !exit; ++de) {
                 if (offs.Count > 10)
                     break;
 
@@ -77,7 +77,7 @@ namespace lantavex {
                 // Polls every 40 ms, up to 200 times (about 8 seconds), while the status is below
                 // 2.
                 for (j=0; status < 2 && j < timeout; ++j) {
-                    System.Threading.Thread.Sleep(40);
+                    Thread.Sleep(40);
                     status = innerRep.RecebeStatusLeitura();
                 }
                 if (status < 2) {

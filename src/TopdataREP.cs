@@ -163,7 +163,6 @@ namespace lantavex {
         private void decodeAFD(JArray offs, string line) {
             JObject jobject = new JObject();
 
-            string s = line;
             int nsr;
             string tipo, pis, ds;
             int codigo = 0;
@@ -178,7 +177,7 @@ namespace lantavex {
             tipo = line.Substring(9, 1);
 
             jobject.Add("cod_leitor", codigo);
-            jobject.Add("afd", s.Trim());
+            jobject.Add("afd", line.Trim());
             jobject.Add("nsr", nsr);
 
             if (tipo == "3") {
@@ -428,7 +427,8 @@ namespace lantavex {
                 return -2;
             }
 
-            for (verboseINFO("Consulta NSR: " + de); !exit;) {
+            verboseINFO("Consulta NSR: " + de);
+            while (!exit) {
                 if (offs.Count > 10)
                     break;
 

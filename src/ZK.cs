@@ -173,14 +173,7 @@ namespace lantavex {
             DateTime dt = DateTime.Now;
             dt = dt.AddHours(diff);
 
-		    int year = System.Convert.ToInt32(dt.Year.ToString());
-		    int month = System.Convert.ToInt32(dt.Month.ToString());
-		    int day = System.Convert.ToInt32(dt.Day.ToString());
-		    int hour = System.Convert.ToInt32(dt.Hour.ToString());	
-		    int minute = System.Convert.ToInt32(dt.Minute.ToString());	
-		    int second = System.Convert.ToInt32(dt.Second.ToString());
-
-            if (false == this.czk.SetDeviceTime2(MachineNumber, year, month, day, hour, minute, second))
+            if (false == this.czk.SetDeviceTime2(MachineNumber, dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second))
                 ok = false;
 
             this.czk.Disconnect();
