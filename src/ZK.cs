@@ -148,12 +148,12 @@ namespace lantavex {
             int year = 0, month = 0, day = 0;
             int hour = 0, min = 0, sec = 0;
 
-            if (false == this.czk.GetDeviceTime(MachineNumber, ref year, ref month, ref day, ref hour, ref min, ref sec)) {
-                czk.Disconnect();
-                return DateTime.MinValue;
-            }
+            bool read = this.czk.GetDeviceTime(MachineNumber, ref year, ref month, ref day, ref hour, ref min, ref sec);
 
             czk.Disconnect();
+
+            if (false == read)
+                return DateTime.MinValue;
 
             DateTime dt = new DateTime(year, month, day, hour, min, sec);
 
